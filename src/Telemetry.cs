@@ -246,12 +246,14 @@ class Telemetry : IDisposable {
             S.RamUsed = (m.TotalPhys - m.AvailPhys) / (1024f * 1024 * 1024);
             S.RamPct = m.Load;
         }
-        var p = System.Windows.Forms.SystemInformation.PowerStatus;
-        S.OnAC = p.PowerLineStatus != System.Windows.Forms.PowerLineStatus.Offline;
-        S.BatteryRemainingSeconds = p.BatteryLifeRemaining;
-        // BatteryLifePercent is 0-1; 255 (unknown) or no battery gives -1, e.g. 0.8 gives 80.
-        S.Battery = (p.BatteryChargeStatus & System.Windows.Forms.BatteryChargeStatus.NoSystemBattery) != 0 || p.BatteryLifePercent > 1f
-                    ? -1 : (int)Math.Round(p.BatteryLifePercent * 100f);
+        try {
+            var p = System.Windows.Forms.SystemInformation.PowerStatus;
+            S.OnAC = p.PowerLineStatus != System.Windows.Forms.PowerLineStatus.Offline;
+            S.BatteryRemainingSeconds = p.BatteryLifeRemaining;
+            // BatteryLifePercent is 0-1; 255 (unknown) or no battery gives -1, e.g. 0.8 gives 80.
+            S.Battery = (p.BatteryChargeStatus & System.Windows.Forms.BatteryChargeStatus.NoSystemBattery) != 0 || p.BatteryLifePercent > 1f
+                        ? -1 : (int)Math.Round(p.BatteryLifePercent * 100f);
+        } catch { }
 
         Push(S.HCpuTemp, S.CpuTemp); Push(S.HGpuTemp, S.GpuTemp); Push(S.HCpuLoad, S.CpuLoad);
         Push(S.HCpuMHz, S.CpuMHz); Push(S.HGpuLoad, S.GpuLoad); Push(S.HGpuPower, S.GpuPower); Push(S.HRam, S.RamPct);
