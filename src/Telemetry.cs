@@ -100,7 +100,7 @@ class Telemetry : IDisposable {
                         reading.Temperature    = SensorValue(row["Temperature"]);
                         reading.TemperatureMax = SensorValue(row["TemperatureMax"]);
                         reading.Wear           = SensorValue(row["Wear"]);
-                        reading.PowerOnHours   = SensorValue(row["PowerOnHours"]);
+                        reading.PowerOnHours   = SensorValue(row["PowerOnHours"], Int32.MaxValue);
                         // On a duplicate DeviceId the last row wins.
                         reliability[id] = reading;
                     }
@@ -141,12 +141,13 @@ class Telemetry : IDisposable {
         }
     }
 
-    static int SensorValue(object value) {
+    static int SensorValue(object value, int max = 254) {
         try {
             if (value == null) return -1;
             int raw = Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
-            // Keeps 0-254; negative or 255-and-up values, and anything unconvertible, become -1.
-            return raw >= 0 && raw < 255 ? raw : -1;
+            // Keeps 0 to max (254 for the byte-sized readings); negative or larger values, and
+            // anything unconvertible, become -1.
+            return raw >= 0 && raw <= max ? raw : -1;
         } catch { return -1; }
     }
 
