@@ -282,7 +282,7 @@ class Telemetry : IDisposable {
         S.GpuLoad = 12f; S.GpuPower = 28f; S.GpuClock = 1245f; S.GpuMemUsed = 412; S.GpuMemTotal = 4096;
         // 27200 / 400 gives a demo average of 68 °C.
         S.PeakCpu = 92; S.PeakGpu = 66; S.SumCpu = 27200; S.NCpu = 400;
-        for (int i = 0; i < 60; i++) {
+        for (int i = 0; i < Hist.Capacity; i++) {
             double t = Math.Sin(i / 6.0);
             S.HCpuTemp.Add((float)(70 + 8 * t)); S.HGpuTemp.Add((float)(58 + 3 * Math.Cos(i / 5.0)));
             S.HCpuLoad.Add((float)(25 + 18 * Math.Sin(i / 3.0))); S.HCpuMHz.Add((float)(2400 + 600 * t));
