@@ -81,8 +81,7 @@ class AutopilotEngine {
     static HashSet<string> GetRunningProcessNames() {
         HashSet<string> set = new HashSet<string>();
         try {
-            Process[] ps = Process.GetProcesses();
-            foreach (Process p in ps) {
+            foreach (Process p in Process.GetProcesses()) {
                 // Processes that exit or deny access during the scan are skipped.
                 try { set.Add(p.ProcessName.ToLowerInvariant()); } catch { }
             }
