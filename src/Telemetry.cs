@@ -94,7 +94,7 @@ class Telemetry : IDisposable {
                     "SELECT DeviceId, Temperature, TemperatureMax, Wear, PowerOnHours FROM MSFT_StorageReliabilityCounter")) {
                 using (ManagementObjectCollection rows = q.Get()) {
                     foreach (ManagementObject row in rows) using (row) {
-                        string id = Convert.ToString(row["DeviceId"], System.Globalization.CultureInfo.InvariantCulture);
+                        string id = Convert.ToString(row["DeviceId"], CultureInfo.InvariantCulture);
                         if (String.IsNullOrEmpty(id)) continue;
                         var reading = new StorageReading();
                         reading.Temperature    = SensorValue(row["Temperature"]);
@@ -112,13 +112,13 @@ class Telemetry : IDisposable {
                     "SELECT DeviceId, FriendlyName, Size, MediaType FROM MSFT_PhysicalDisk")) {
                 using (ManagementObjectCollection rows = q.Get()) {
                     foreach (ManagementObject row in rows) using (row) {
-                        string id = Convert.ToString(row["DeviceId"], System.Globalization.CultureInfo.InvariantCulture);
+                        string id = Convert.ToString(row["DeviceId"], CultureInfo.InvariantCulture);
                         StorageReading sensor;
                         // Drives with no matching reliability row keep -1 for all four sensor
                         // fields.
                         reliability.TryGetValue(id ?? "", out sensor);
                         list.Add(new StorageReading {
-                            Name = CleanDriveName(Convert.ToString(row["FriendlyName"], System.Globalization.CultureInfo.InvariantCulture)),
+                            Name = CleanDriveName(Convert.ToString(row["FriendlyName"], CultureInfo.InvariantCulture)),
                             Type = MediaType(row["MediaType"]),
                             SizeBytes = SafeSize(row["Size"]),
                             Temperature = sensor == null ? -1 : sensor.Temperature,
@@ -144,7 +144,7 @@ class Telemetry : IDisposable {
     static int SensorValue(object value, int max = 254) {
         try {
             if (value == null) return -1;
-            int raw = Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
+            int raw = Convert.ToInt32(value, CultureInfo.InvariantCulture);
             // Keeps 0 to max (254 for the byte-sized readings); negative or larger values, and
             // anything unconvertible, become -1.
             return raw >= 0 && raw <= max ? raw : -1;
@@ -152,13 +152,13 @@ class Telemetry : IDisposable {
     }
 
     static long SafeSize(object value) {
-        try { return value == null ? 0 : Convert.ToInt64(value, System.Globalization.CultureInfo.InvariantCulture); }
+        try { return value == null ? 0 : Convert.ToInt64(value, CultureInfo.InvariantCulture); }
         catch { return 0; }
     }
 
     static string MediaType(object value) {
         try {
-            int type = Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
+            int type = Convert.ToInt32(value, CultureInfo.InvariantCulture);
             switch (type) {
                 // Unknown codes, including 0 and null, show as the generic "Drive".
                 case 3: return "HDD"; case 4: return "SSD"; case 5: return "SCM"; default: return "Drive";
